@@ -15,6 +15,77 @@ using System.Windows.Input;
 namespace NationalInstruments.Skyline.ServerConfigurator.Interfaces
 {
     /// <summary>
+    /// Lets components report busy sessions, apply issues and changes to the main screen.
+    /// </summary>
+    public interface IApplicationNotifier
+    {
+        bool IsBusy { get; }
+
+        /// <summary>
+        /// The session lasts until the returned handle is disposed.
+        /// </summary>
+        IDescriptiveHandle BeginBusySession(string description);
+        /// <summary>
+        /// An apply issue blocks Apply until the returned handle is disposed.
+        /// </summary>
+        IDescriptiveHandle CreateApplyIssue(IComponentViewModel owner, string description);
+        void NotifyComponentChanged(IComponentViewModel component);
+        /// <summary>
+        /// Brings the component into view.
+        /// </summary>
+        void RequestAttention(IComponentViewModel component);
+    }
+    public interface IComponentViewModel
+    {
+        Task ApplyChangesAsync(IRestartScheduler restartScheduler);
+        void RevertChanges();
+        /// <summary>
+        /// Started whenever the component is shown; the token is cancelled when another one is
+        /// shown.
+        /// </summary>
+        Task ShowComponentAsync(CancellationToken token);
+    }
+    public interface IConfigurableSkylineServiceComponentViewModel : ISkylineServiceComponentViewModel
+    {
+    }
+    /// <summary>
+    /// A part of a component's configuration that validates itself and reports its changes.
+    /// </summary>
+    public interface IConfigurationDataProvider : INotifyDataErrorInfo
+    {
+        event EventHandler ValueChanged;
+    }
+    /// <summary>
+    /// A failed test throws with a message that says what went wrong.
+    /// </summary>
+    public interface IDatabaseConnectionTester
+    {
+        Task TestConnectionAsync(string connectionString, CancellationToken cancellationToken);
+        Task TestConnectionAsync(string connectionString, string certificatePath, CancellationToken cancellationToken);
+    }
+    /// <summary>
+    /// Disposing the handle ends what it describes; closing twice is ignored.
+    /// </summary>
+    public interface IDescriptiveHandle : IDisposable
+    {
+        string Description { get; set; }
+        bool IsClosed { get; }
+    }
+    interface IDynamicComponentViewModel
+    {
+        System.Windows.DataTemplate Content { get; }
+    }
+    interface IFileIngestionSkylineServiceComponentViewModel : IConfigurableSkylineServiceComponentViewModel
+    {
+        event EventHandler S3SecretKeyCleared;
+    }
+    public interface IFileMovingDestinationViewModel
+    {
+    }
+    interface IFileMovingSkylineServiceComponentViewModel : IConfigurableSkylineServiceComponentViewModel
+    {
+    }
+    /// <summary>
     /// Contract for the main screen: it lists the components, tracks pending changes and issues,
     /// and applies or reverts changes.
     /// </summary>

@@ -13,7 +13,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
     /// <summary>
     /// Configures the PostgreSQL Database service using the data access program.
     /// </summary>
-    internal sealed class PostgresDatabaseConfiguration : IPostgresDatabaseConfiguration
+    internal sealed class PostgresDatabaseConfiguration : IPostgresDatabaseConfiguration, ISqlDatabaseConfiguration
     {
         private readonly string _postgresConfigPath;
 
@@ -45,13 +45,20 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
             }
         }
 
+        /// <inheritdoc/>
+        public Task RunSqlDatabaseConfigAsync(string arguments, CancellationToken token) => RunPostgresDatabaseConfigAsync(arguments, token);
+
+        /// <inheritdoc/>
+        public async Task<(int pingExitCode, string pingOutput)> RunSqlDatabaseConfigAndCaptureResultAsync(string arguments, CancellationToken token) =>
+            await RunPostgresDatabaseConfigAndCaptureResultAsync(arguments, token).ConfigureAwait(false);
+
         /// <summary>
         /// Start the app with given arguments and wait either for it to finish or for timeout. Capturing stderr.
         /// This function throws an exception if the app cannot be run.
         /// </summary>
         /// <param name="arguments">Arguments for the program.</param>
         /// <param name="token">The <see cref="CancellationToken"/> used to cancel the database configuration.</param>
-        public async Task<(int exitCode, string stderr)> RunPostgresDatabaseConfigAndCaptureResultAsync(string arguments, CancellationToken token)
+        public async Task<(int, string)> RunPostgresDatabaseConfigAndCaptureResultAsync(string arguments, CancellationToken token)
         {
             using (var proc = new Process())
             {

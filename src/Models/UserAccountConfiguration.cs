@@ -1,5 +1,3 @@
-using NationalInstruments.Skyline.ServerConfigurator.Configuration;
-
 namespace NationalInstruments.Skyline.ServerConfigurator.Models
 {
     internal sealed class UserAccountConfiguration

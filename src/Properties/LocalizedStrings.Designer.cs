@@ -1359,6 +1359,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Properties {
             }
         }
         
+        public static string UserAccountCannotAccessDatabasePath {
+            get {
+                return ResourceManager.GetString("UserAccountCannotAccessDatabasePath", resourceCulture);
+            }
+        }
+        
         public static string UserAccountDatabaseAccessWarning {
             get {
                 return ResourceManager.GetString("UserAccountDatabaseAccessWarning", resourceCulture);

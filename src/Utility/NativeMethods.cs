@@ -6,37 +6,6 @@ using System.Runtime.InteropServices;
 
 namespace NationalInstruments.Skyline.ServerConfigurator.Utility
 {
-	[Flags]
-	enum ObjectPickerItems
-	{
-		Users = 0x1,
-		BuiltInGroups = 0x2,
-		WellKnownPrincipals = 0x4,
-		DomainLocalGroups = 0x8,
-		GlobalGroups = 0x10,
-		UniversalGroups = 0x20,
-		Computers = 0x40,
-		Contacts = 0x80,
-		ServiceAccounts = 0x100
-	};
-
-	/// <remarks>
-	/// See https://msdn.microsoft.com/en-us/library/windows/desktop/ms646832.aspx
-	/// </remarks>
-	[Flags]
-	enum ObjectPickerScopes
-	{
-		TargetComputer = 0x1,
-		JoinedDomain = 0x2,
-		EnterpriseDomain = 0x4,
-		GlobalCatalog = 0x8,
-		ExternalUpLevelDomain = 0x10,
-		ExternalDownLevelDomain = 0x20,
-		WorkgroupDomain = 0x80,
-		UserEnteredDownLevelScope = 0x100,
-		UserEnteredUpLevelScope = 0x200
-	};
-
 	class PickedObject
 	{
 		public PickedObject(string name, string objectClass, string sid)

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using NationalInstruments.Skyline.FileMoving.FileIngestionObjects;
-using NationalInstruments.Skyline.ServerConfigurator.Data;
 using NationalInstruments.Skyline.ServerConfigurator.Interfaces;
 using NationalInstruments.Skyline.ServerConfigurator.Models;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;

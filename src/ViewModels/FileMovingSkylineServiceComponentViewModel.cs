@@ -9,7 +9,6 @@ using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using NationalInstruments.Skyline.FileMoving.FileIngestionObjects;
-using NationalInstruments.Skyline.ServerConfigurator.Data;
 using NationalInstruments.Skyline.ServerConfigurator.Interfaces;
 using NationalInstruments.Skyline.ServerConfigurator.Models;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;

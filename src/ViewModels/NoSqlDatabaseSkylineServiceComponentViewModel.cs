@@ -57,8 +57,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             _configurationManager = configurationManager;
 
             _model = new NoSqlDatabaseModel();
-            _databasePath = new PathViewModel(true, this.Name, LocalizedStrings.DatabaseDatabasePath, LocalizedStrings.NoSqlDatabaseDatabasePathBrowseTitle);
-            _certKeyPath = new PathViewModel(false, this.Name, LocalizedStrings.NoSqlDatabaseCertKeyPath, LocalizedStrings.NoSqlDatabaseCertKeyPathBrowseTitle);
+            _databasePath = new PathViewModel(true, this.Name, LocalizedStrings.DatabaseDatabasePath, LocalizedStrings.NoSqlDatabaseDatabasePathBrowseTitle, true);
+            _certKeyPath = new PathViewModel(false, this.Name, LocalizedStrings.NoSqlDatabaseCertKeyPath, LocalizedStrings.NoSqlDatabaseCertKeyPathBrowseTitle, false);
             _userAccount = userAccountViewModel;
             _connectionTestProgressDialogFactory = connectionTestProgressDialogFactory;
             EditDatabasePasswordCommand = new RelayCommand(this.EditDatabasePassword);
@@ -321,7 +321,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 // A port must parse as a ushort and be nonzero, so the accepted range is 1 to
                 // 65535; "70000" or "0" are rejected. The parsed number is kept in _externalPort
                 // only on success, so a failed entry leaves the last good port in place.
-                if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out ushort port) || port == 0)
+                if (!value.GenericTryParse(out ushort port) || port == 0)
                 {
                     SetConfigurationPropertyValidation(LocalizedStrings.InvalidPortError, nameof(ExternalPort));
                 }
@@ -366,7 +366,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
 
                 // Same rule as the external port: 1 to 65535, and _internalPort changes only when
                 // parsing succeeds.
-                if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out ushort port) || port == 0)
+                if (!value.GenericTryParse(out ushort port) || port == 0)
                 {
                     SetConfigurationPropertyValidation(LocalizedStrings.InvalidPortError, nameof(InternalPort));
                 }
@@ -508,7 +508,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
 
                 // The cache size must be a nonzero uint in GB; "0", "-1" or "1.5" are rejected and
                 // the model keeps its previous size.
-                if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out uint dbCacheSize) || dbCacheSize == 0)
+                if (!value.GenericTryParse(out uint dbCacheSize) || dbCacheSize == 0)
                 {
                     if (!IsExternal)
                     {
@@ -638,7 +638,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             await _model.LoadConfigurationAsync(_configurationManager, token).ConfigureAwait(true);
 
             _databasePath.LoadPath(_model.DatabasePath, _model.DatabasePath == null);
-            _certKeyPath.LoadPath(_model.CertKeyPath);
+            _certKeyPath.LoadPath(_model.CertKeyPath, false);
 
             if (_model.IsExternal)
             {

@@ -23,7 +23,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
     /// <summary>
     /// Class for converting a SqlDatabase SkylineService into a ViewModel.
     /// </summary>
-    public class SqlDatabaseSkylineServiceComponentViewModel : ConfigurableSkylineServiceComponentViewModel, ISqlDatabaseSkylineServiceComponentViewModel
+    public class SqlDatabaseSkylineServiceComponentViewModel : ConfigurableSkylineServiceComponentViewModel, ISqlDatabaseSkylineServiceComponentViewModel,
+        IPostgresDatabaseSkylineServiceComponentViewModel
     {
         /// <summary>
         /// The file name of the service descriptor .json file.
@@ -98,16 +99,16 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             _externalNonCustomCertificatePath = new PathViewModel(
                 false,
                 Name,
-                LocalizedStrings.SqlDatabaseCertificate,
-                LocalizedStrings.SqlDatabaseCertificatePathBrowseTitle,
+                LocalizedStrings.PostgresDatabaseCertificate,
+                LocalizedStrings.PostgresDatabaseCertificatePathBrowseTitle,
                 false,
                 certificateFileExtensions);
 
             _externalCustomCertificatePath = new PathViewModel(
                 false,
                 Name,
-                LocalizedStrings.SqlDatabaseCertificate,
-                LocalizedStrings.SqlDatabaseCertificatePathBrowseTitle,
+                LocalizedStrings.PostgresDatabaseCertificate,
+                LocalizedStrings.PostgresDatabaseCertificatePathBrowseTitle,
                 false,
                 certificateFileExtensions);
 
@@ -213,7 +214,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         string.Format(
                             CultureInfo.InvariantCulture,
                             LocalizedStrings.FieldIsRequiredError,
-                            LocalizedStrings.SqlDatabaseDatabaseName), nameof(InternalDatabase));
+                            LocalizedStrings.PostgresDatabaseDatabaseName), nameof(InternalDatabase));
                 }
                 else
                 {
@@ -248,7 +249,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         string.Format(
                             CultureInfo.InvariantCulture,
                             LocalizedStrings.FieldIsRequiredError,
-                            LocalizedStrings.SqlDatabaseDatabaseName), nameof(ExternalDatabase));
+                            LocalizedStrings.PostgresDatabaseDatabaseName), nameof(ExternalDatabase));
                 }
                 else if (IsExternalNonCustom && !SqlConnectionStringHelper.IsDatabaseValid(value))
                 {
@@ -256,7 +257,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         string.Format(
                             CultureInfo.InvariantCulture,
                             LocalizedStrings.InvalidCharactersError,
-                            LocalizedStrings.SqlDatabaseDatabaseName), nameof(ExternalDatabase));
+                            LocalizedStrings.PostgresDatabaseDatabaseName), nameof(ExternalDatabase));
                 }
                 else
                 {
@@ -355,7 +356,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 {
                     // Port 0 is rejected, and the ushort type limits accepted values to 1–65535.
                     // Anything else keeps the earlier parsed port.
-                    if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out ushort port)
+                    if (!value.GenericTryParse(out ushort port)
                         || port == 0)
                     {
                         SetConfigurationPropertyValidation(LocalizedStrings.InvalidPortError, nameof(InternalPort));
@@ -415,7 +416,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 {
                     // Only a port that parses and is not zero updates _externalPort. That field is
                     // what SaveConfigurationAsync and the connection test use.
-                    if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out ushort port)
+                    if (!value.GenericTryParse(out ushort port)
                         || port == 0)
                     {
                         SetConfigurationPropertyValidation(LocalizedStrings.InvalidPortError, nameof(ExternalPort));
@@ -653,7 +654,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         string.Format(
                             CultureInfo.InvariantCulture,
                             LocalizedStrings.FieldIsRequiredError,
-                            LocalizedStrings.SqlDatabaseCustomConnectionString), nameof(CustomConnectionString));
+                            LocalizedStrings.PostgresDatabaseCustomConnectionString), nameof(CustomConnectionString));
                 }
                 else if (IsExternalCustom && !SqlConnectionStringHelper.IsConnectionStringFormatValid(value))
                 {
@@ -755,12 +756,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         string.Format(
                             CultureInfo.InvariantCulture,
                             LocalizedStrings.FieldIsRequiredError,
-                            LocalizedStrings.SqlDatabaseSharedBuffersSize), nameof(DatabaseSharedBufferSizeGB));
+                            LocalizedStrings.PostgresDatabaseSharedBuffersSize), nameof(DatabaseSharedBufferSizeGB));
                 }
-                else if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out uint size) || size == 0)
+                else if (!value.GenericTryParse(out uint size) || size == 0)
                 {
                     SetConfigurationPropertyValidation(
-                        LocalizedStrings.SqlDatabaseInvalidSharedBufferSizeError, nameof(DatabaseSharedBufferSizeGB));
+                        LocalizedStrings.PostgresDatabaseInvalidSharedBufferSizeError, nameof(DatabaseSharedBufferSizeGB));
                 }
                 else
                 {
@@ -793,12 +794,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         string.Format(
                             CultureInfo.InvariantCulture,
                             LocalizedStrings.FieldIsRequiredError,
-                            LocalizedStrings.SqlDatabaseTemporaryBufferSize), nameof(DatabaseTemporaryBufferSizeMB));
+                            LocalizedStrings.PostgresDatabaseTemporaryBufferSize), nameof(DatabaseTemporaryBufferSizeMB));
                 }
-                else if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out uint size) || size == 0)
+                else if (!value.GenericTryParse(out uint size) || size == 0)
                 {
                     SetConfigurationPropertyValidation(
-                        LocalizedStrings.SqlDatabaseInvalidTemporaryBufferSizeError, nameof(DatabaseTemporaryBufferSizeMB));
+                        LocalizedStrings.PostgresDatabaseInvalidTemporaryBufferSizeError, nameof(DatabaseTemporaryBufferSizeMB));
                 }
                 else
                 {
@@ -830,12 +831,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         string.Format(
                             CultureInfo.InvariantCulture,
                             LocalizedStrings.FieldIsRequiredError,
-                            LocalizedStrings.SqlDatabaseWorkingMemorySize), nameof(DatabaseWorkingMemorySizeMB));
+                            LocalizedStrings.PostgresDatabaseWorkingMemorySize), nameof(DatabaseWorkingMemorySizeMB));
                 }
-                else if (!NumberParseHelpers.TryParseWithLeadingOrTrailingWhitespace(value, out uint size) || size == 0)
+                else if (!value.GenericTryParse(out uint size) || size == 0)
                 {
                     SetConfigurationPropertyValidation(
-                        LocalizedStrings.SqlDatabaseInvalidWorkingMemorySizeError, nameof(DatabaseWorkingMemorySizeMB));
+                        LocalizedStrings.PostgresDatabaseInvalidWorkingMemorySizeError, nameof(DatabaseWorkingMemorySizeMB));
                 }
                 else
                 {
@@ -1133,7 +1134,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             // The success flag is cleared first. If the test throws or is canceled, the exception
             // passes through and the flag stays false, because line 1061 is never reached.
             ConnectionTestWasSuccessful = false;
-            using (_notifier.BeginBusySession(Properties.LocalizedStrings.SqlDatabaseTestingConnection))
+            using (_notifier.BeginBusySession(Properties.LocalizedStrings.PostgresDatabaseTestingConnection))
             {
                 await TestConnectionWithProgressDialogAsync();
             }

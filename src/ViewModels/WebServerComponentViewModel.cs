@@ -111,7 +111,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 while (!controlTask.IsCompleted)
                 {
                     this.RefreshState();
-                    await Task.WhenAny(controlTask, Task.Delay(this.PollingDelay, token)).ConfigureAwait(true);
+                    await Task.WhenAny(controlTask, Task.Delay(PollingDelay, token)).ConfigureAwait(true);
                 }
 
                 // Awaiting the finished task rethrows its failure or cancellation; the busy
@@ -272,6 +272,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         public override Task ApplyChangesAsync(IRestartScheduler restartScheduler)
         {
             return Task.FromException(new NotImplementedException());
+        }
+
+        /// <inheritdoc />
+        public override void RevertChanges()
+        {
+            throw new NotImplementedException();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
-using NationalInstruments.Skyline.ServerConfigurator.Resources;
 using NationalInstruments.Skyline.ServerConfigurator.Utility;
 
 namespace NationalInstruments.Skyline.ServerConfigurator.Views

@@ -30,7 +30,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Views
             {
                 // Builds a full path to explorer.exe under the Windows folder instead of relying
                 // on a search of PATH.
-                string explorerPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+                string explorerPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
                 // The path is quoted so spaces in it survive, and /select opens the containing
                 // folder with the report highlighted.
                 string arguments = "/select,\"" + reportPath + "\"";
