@@ -99,3 +99,116 @@ namespace ServerConfigurator.Tests
         public void RegisterAfterStoppedCallback(Func<Task> callbackAsync) => Callbacks.Add(callbackAsync);
     }
 }
+
+namespace ServerConfigurator.Tests
+{
+    using System.Threading;
+    using AsyncCommand;
+    using GalaSoft.MvvmLight.Threading;
+    using NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility;
+    using NationalInstruments.Skyline.ServerConfigurator.ViewModels;
+
+    /// <summary>
+    /// A Windows service whose status the test sets; control requests are recorded and reach the
+    /// status they ask for.
+    /// </summary>
+    internal sealed class FakeWindowsService : IWindowsService
+    {
+        public FakeWindowsService(WindowsServiceStatus status)
+        {
+            // Status changes are handed to the UI thread, which is the test's thread here.
+            DispatcherHelper.Initialize();
+            Status = status;
+        }
+
+        public List<ServiceControlModes> Controls { get; } = new List<ServiceControlModes>();
+        public string DisplayName => "Service Manager";
+        public string Name => "ServiceManager";
+        public WindowsServiceStatus Status { get; private set; }
+
+        public event EventHandler StatusChanged;
+
+        public Task ControlAsync(ServiceControlModes modes, CancellationToken token)
+        {
+            Controls.Add(modes);
+            SetStatus(modes.HasFlag(ServiceControlModes.Start) ? WindowsServiceStatus.Running : WindowsServiceStatus.Stopped);
+            return Task.CompletedTask;
+        }
+
+        public void RefreshState()
+        {
+        }
+
+        public void SetStatus(WindowsServiceStatus status)
+        {
+            Status = status;
+            StatusChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    internal static class Descriptors
+    {
+        /// <summary>
+        /// Runs the service as an account that Mono cannot look up, so the database path's access
+        /// rules, which Mono cannot read, are not checked.
+        /// </summary>
+        public const string UnresolvedAccount = "\"UserAccount\": { \"UserAccountType\": \"SpecificUserAccount\", \"UserAccountName\": \"svc-data\", \"UserAccountPassword\": \"secret\" }";
+    }
+
+    internal sealed class PromptView : ITroubleshootingView
+    {
+        public string ReportPath { get; set; }
+        public string ShowGenerateReportPrompt() => ReportPath;
+    }
+
+    /// <summary>
+    /// The service manager and troubleshooting components joined as the main view model joins
+    /// them, over a fake service manager Windows service.
+    /// </summary>
+    internal sealed class Components
+    {
+        public Components(WindowsServiceStatus serviceManagerStatus = WindowsServiceStatus.Running)
+        {
+            Troubleshooting = new TroubleshootingComponentViewModel(Notifier, View);
+            WindowsService = new FakeWindowsService(serviceManagerStatus);
+            ServiceManager = new ServiceManagerComponentViewModel(WindowsService, new MessageBusConnection(), Notifier, Troubleshooting);
+        }
+
+        public RecordingNotifier Notifier { get; } = new RecordingNotifier();
+        public PromptView View { get; } = new PromptView();
+        public TroubleshootingComponentViewModel Troubleshooting { get; }
+        public FakeWindowsService WindowsService { get; }
+        public ServiceManagerComponentViewModel ServiceManager { get; }
+
+        public async Task<T> LoadServiceAsync<T>(string name)
+        {
+            await ServiceManager.LoadServicesAsync(CancellationToken.None);
+            var component = ServiceManager.Services[name];
+            await component.ShowComponentAsync(CancellationToken.None);
+            return (T)component;
+        }
+    }
+
+    internal static class CommandExtensions
+    {
+        /// <summary>
+        /// Runs the command to its end. WPF's CommandManager, which the command asks to query its
+        /// state again once the run has started, is not on Mono; the run goes on regardless.
+        /// </summary>
+        public static async Task RunAsync(this IAsyncCommand command, object parameter = null)
+        {
+            try
+            {
+                await ((AsyncRelayCommandBase)command).ExecuteAsync(parameter);
+            }
+            catch (FileNotFoundException e) when (e.Message.Contains("PresentationCore"))
+            {
+            }
+            await command.Execution.TaskCompleted;
+        }
+    }
+}

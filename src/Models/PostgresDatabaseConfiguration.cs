@@ -16,6 +16,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
     internal sealed class PostgresDatabaseConfiguration : IPostgresDatabaseConfiguration, ISqlDatabaseConfiguration
     {
         private readonly string _postgresConfigPath;
+        private readonly string _runningError = LocalizedStrings.RunningPostgresDatabaseConfigurationError;
+        private readonly string _unableToRunError = LocalizedStrings.UnableToRunPostgresDatabaseConfig;
 
         /// <summary>
         /// Ten minutes, that is 600,000 ms.
@@ -26,6 +28,16 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         public PostgresDatabaseConfiguration(string postgresConfigPath)
         {
             _postgresConfigPath = postgresConfigPath;
+        }
+
+        /// <summary>
+        /// For another database's configuration program, whose failures have their own messages.
+        /// </summary>
+        public PostgresDatabaseConfiguration(string configPath, string runningError, string unableToRunError)
+            : this(configPath)
+        {
+            _runningError = runningError;
+            _unableToRunError = unableToRunError;
         }
 
         /// <summary>
@@ -41,7 +53,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
             // text.
             if (exitCode != 0)
             {
-                throw new SkylineException(string.Format(CultureInfo.InvariantCulture, LocalizedStrings.RunningPostgresDatabaseConfigurationError, exitCode, stderr));
+                throw new SkylineException(string.Format(CultureInfo.InvariantCulture, _runningError, exitCode, stderr));
             }
         }
 
@@ -98,7 +110,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
                 {
                     // A failure to start, a timeout, a cancellation or a read failure all become a
                     // SkylineException that carries the original exception as the inner exception.
-                    throw new SkylineException(string.Format(CultureInfo.InvariantCulture, LocalizedStrings.UnableToRunPostgresDatabaseConfig, e.Message), e);
+                    throw new SkylineException(string.Format(CultureInfo.InvariantCulture, _unableToRunError, e.Message), e);
                 }
 
                 // The exit code is read inside the using block, before the process is disposed.

@@ -13,7 +13,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Utility
         private const string Scheme = "mongodb://";
         private const string DnsSeedListScheme = "mongodb+srv://";
         private const string ServerSelectionTimeoutOption = "serverSelectionTimeoutMS";
-        private const int TestServerSelectionTimeoutMilliseconds = 10000;
+        private const int TestServerSelectionTimeoutMilliseconds = 5000;
 
         public static bool IsHostValid(string host) => SqlConnectionStringHelper.IsHostValid(host);
 

@@ -118,6 +118,22 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         {
             switch (service.Name)
             {
+                case "SqlDatabase":
+                    return new SqlDatabaseSkylineServiceComponentViewModel(service,
+                        new UserAccountViewModel(service.Name, SqlDatabaseSkylineServiceComponentViewModel.ServiceDescriptorFileName), null,
+                        new SkylineServiceConfigurationManager(service.Name, service.Name, _connection), _notifier,
+                        new SqlDatabaseConnectionTester(SqlDatabaseConfigurationFactory.CreateSqlDatabaseConfiguration()), new ServiceDescriptorFileManager());
+                case "NoSqlDatabase":
+                    return new NoSqlDatabaseSkylineServiceComponentViewModel(service,
+                        new UserAccountViewModel(service.Name, NoSqlDatabaseSkylineServiceComponentViewModel.ServiceDescriptorFileName), null,
+                        new SkylineServiceConfigurationManager(service.Name, service.Name, _connection), _notifier,
+                        new SqlDatabaseConnectionTester(NoSqlDatabaseConfigurationFactory.CreateNoSqlDatabaseConfiguration()));
+                case "FileIngestion":
+                    return new FileIngestionSkylineServiceComponentViewModel(service, _connection, _notifier);
+                case "FileMoving":
+                    return new FileMovingSkylineServiceComponentViewModel(service, _notifier);
+                case "NotebookExecution":
+                    return new NotebookExecutionSkylineServiceComponentViewModel(service, _connection, _notifier);
                 default:
                     return new GenericSkylineServiceComponentViewModel(service);
             }

@@ -30,7 +30,10 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         private readonly string _serviceDescriptorFileName;
         private readonly Dictionary<string, string> _errors = new Dictionary<string, string>();
         private UserAccountConfiguration _saved = new UserAccountConfiguration { UserAccountType = UserAccountType.System };
-        private UserAccountType _userAccountType = UserAccountType.System;
+        /// <summary>
+        /// NotSet until the account is loaded.
+        /// </summary>
+        private UserAccountType _userAccountType;
         private string _userAccountName;
         private string _userAccountPassword;
         private bool _isEditingPassword;

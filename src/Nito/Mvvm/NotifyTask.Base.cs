@@ -48,6 +48,11 @@ namespace Nito.Mvvm
         public bool IsNotCompleted => !IsCompleted;
 
         /// <summary>
+        /// Gets the message of the error the watched task failed with, or null.
+        /// </summary>
+        public string ErrorMessage => _task.Exception?.InnerException?.Message;
+
+        /// <summary>
         /// Creates a notification that watches the given task.
         /// </summary>
         public static NotifyTask Create(Task task) => new NotifyTask(task);
@@ -66,6 +71,7 @@ namespace Nito.Mvvm
         {
             OnPropertyChanged(nameof(IsCompleted));
             OnPropertyChanged(nameof(IsNotCompleted));
+            OnPropertyChanged(nameof(ErrorMessage));
         }
 
         /// <summary>
