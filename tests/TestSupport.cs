@@ -53,6 +53,7 @@ namespace ServerConfigurator.Tests
         public List<IComponentViewModel> Changed { get; } = new List<IComponentViewModel>();
         public List<IDescriptiveHandle> ApplyIssues { get; } = new List<IDescriptiveHandle>();
         public List<string> BusyTexts { get; } = new List<string>();
+        public List<IComponentViewModel> Attention { get; } = new List<IComponentViewModel>();
 
         public bool IsBusy => false;
 
@@ -71,9 +72,7 @@ namespace ServerConfigurator.Tests
 
         public void NotifyComponentChanged(IComponentViewModel component) => Changed.Add(component);
 
-        public void RequestAttention(IComponentViewModel component)
-        {
-        }
+        public void RequestAttention(IComponentViewModel component) => Attention.Add(component);
 
         public sealed class Handle : IDescriptiveHandle
         {
@@ -117,6 +116,7 @@ namespace ServerConfigurator.Tests
         public FakeWindowsService(WindowsServiceStatus status)
         {
             // Status changes are handed to the UI thread, which is the test's thread here.
+            DispatcherHelper.Reset();
             DispatcherHelper.Initialize();
             Status = status;
         }

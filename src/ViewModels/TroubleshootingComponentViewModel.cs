@@ -234,13 +234,15 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         private sealed class TroubleshootingIssue : ViewModel, ITroubleshootingIssue
         {
             private readonly TroubleshootingComponentViewModel _troubleshooting;
+            private readonly IComponentViewModel _owner;
             private string _description;
 
             public TroubleshootingIssue(TroubleshootingComponentViewModel troubleshooting, IComponentViewModel owner, string description)
             {
                 _troubleshooting = troubleshooting;
+                _owner = owner;
                 _description = description;
-                ShowComponentCommand = new RelayCommand(() => _troubleshooting._notifier.RequestAttention(owner));
+                ShowComponentCommand = new RelayCommand(ShowComponent);
             }
 
             public string Description
@@ -263,6 +265,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             public void RequestInvestigation(InvestigateTroubleshootingIssueAsyncCallback investigation)
             {
                 _troubleshooting.Investigate(this, investigation);
+            }
+
+            private void ShowComponent()
+            {
+                _troubleshooting._notifier.RequestAttention(_owner);
             }
 
             public void Dispose()
