@@ -134,6 +134,14 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                     return new FileMovingSkylineServiceComponentViewModel(service, _notifier);
                 case "NotebookExecution":
                     return new NotebookExecutionSkylineServiceComponentViewModel(service, _connection, _notifier);
+                case "Smtp":
+                    return new SmtpSkylineServiceComponentViewModel(service, _connection, _notifier);
+                case "SystemsManagement":
+                    return new SystemsManagementSkylineServiceComponentViewModel(service, _connection, _notifier);
+                case "TestMonitor":
+                    return new TestMonitorSkylineServiceComponentViewModel(service, _connection, _notifier);
+                case "UserServices":
+                    return new UserServicesSkylineServiceComponentViewModel(service, _connection, _notifier);
                 default:
                     return new GenericSkylineServiceComponentViewModel(service);
             }

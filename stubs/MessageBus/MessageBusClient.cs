@@ -1,7 +1,8 @@
 // Stand-in for the message bus client and for the services that answer on the bus. Connecting
 // fails when the root folder is missing; configuration requests read and write one JSON file of
 // keys per section under the configuration folder; the service manager's requests list the
-// services described by the JSON descriptors in the service-descriptor folder, with their states.
+// services described by the JSON descriptors in the service-descriptor folder, with their states;
+// the test monitor answers its rebuild request.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +10,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ServiceManagerMessages;
+using NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages;
 
 namespace NationalInstruments.Skyline.MessageBus
 {
@@ -53,6 +55,9 @@ namespace NationalInstruments.Skyline.MessageBus
                     return new Message(new ConfigurationSetKeysResponse());
                 case ServiceManagerGetServicesRequest _:
                     return new Message(new ServiceManagerGetServicesResponse(ReadServiceDescriptors()));
+                case TestMonitorRebuildStepPathCacheRequest _:
+                    // Rebuilding the cache is the test monitor service's own work.
+                    return new Message(new TestMonitorRebuildStepPathCacheResponse());
                 default:
                     throw new SkylineException("No service answers " + request?.GetType().Name + ".");
             }

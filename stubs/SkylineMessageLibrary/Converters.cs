@@ -3,6 +3,7 @@
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ServiceManagerMessages;
+using NationalInstruments.Skyline.SkylineMessageLibrary.TestMonitorMessages;
 
 namespace NationalInstruments.Skyline.SkylineMessageLibrary.Converters
 {
@@ -13,5 +14,7 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.Converters
         public static ConfigurationSetKeysResponse ToConfigurationSetKeysResponse(this Message message) => (ConfigurationSetKeysResponse)message.Body;
 
         public static ServiceManagerGetServicesResponse ToServiceManagerGetServicesResponse(this Message message) => (ServiceManagerGetServicesResponse)message.Body;
+
+        public static TestMonitorRebuildStepPathCacheResponse ToTestMonitorRebuildStepPathCacheResponse(this Message message) => (TestMonitorRebuildStepPathCacheResponse)message.Body;
     }
 }
