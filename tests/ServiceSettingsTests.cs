@@ -34,6 +34,29 @@ namespace ServerConfigurator.Tests
         }
 
         [Fact]
+        public async Task Revert_brings_back_the_saved_settings_when_the_component_is_shown_again()
+        {
+            using (var root = new SkylineRoot())
+            {
+                root.WriteFile("Config/NotebookExecution.json", "{ \"MaxWorkers\": \"4\" }");
+                root.WriteFile("ServiceDescriptors/NotebookExecution.json", "{ }");
+                var components = new Components();
+                var notebook = await components.LoadServiceAsync<NotebookExecutionSkylineServiceComponentViewModel>("NotebookExecution");
+                notebook.MaxWorkers = "0";
+                Assert.True(notebook.HasErrors);
+
+                notebook.RevertChanges();
+                var changes = components.Notifier.Changed.Count;
+                await notebook.ShowComponentAsync(CancellationToken.None);
+
+                Assert.Equal("4", notebook.MaxWorkers);
+                Assert.False(notebook.HasErrors);
+                // Reloading the saved settings is no change of the user's.
+                Assert.Equal(changes, components.Notifier.Changed.Count);
+            }
+        }
+
+        [Fact]
         public async Task Smtp_settings_save_and_load_and_a_bad_port_or_address_blocks_apply()
         {
             using (var root = new SkylineRoot())
