@@ -65,6 +65,11 @@ namespace ServerConfigurator.Tests
                         key.SetValue("Path", Path.Combine(root.Path, "Logs", "Bus"));
                         key.SetValue("Recursive", 1);
                     }
+                    var gone = Path.Combine(root.Path, "Logs", "Gone");
+                    using (var key = baseKey.CreateSubKey(LogsKeyName + @"\gone"))
+                    {
+                        key.SetValue("Path", gone);
+                    }
                     var components = new Components();
                     await components.ServiceManager.LoadServicesAsync(CancellationToken.None);
                     components.Troubleshooting.AddReportSource(new RegistryLogSource());
@@ -83,7 +88,9 @@ namespace ServerConfigurator.Tests
                         Assert.Equal(new[] { "logs/bus/bus.log", "logs/bus/old/bus.1.log", "logs/web", "readme.txt", "services.txt" },
                             zip.Entries.Select(entry => entry.FullName).OrderBy(name => name));
                         Assert.Equal("web log", Read(zip, "logs/web"));
-                        Assert.Contains("Web server log from " + webLog, Read(zip, "readme.txt"));
+                        var readme = Read(zip, "readme.txt");
+                        Assert.Contains("Web server log from " + webLog, readme);
+                        Assert.Contains("Error including gone from " + gone, readme);
                         var services = Read(zip, "services.txt");
                         Assert.Contains("ServiceManager: Running", services);
                         Assert.Contains("Tags: Running", services);

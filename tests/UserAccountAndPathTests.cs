@@ -1,4 +1,5 @@
 using System.IO;
+using NationalInstruments.Skyline.MessageBus;
 using System.Threading;
 using System.Threading.Tasks;
 using NationalInstruments.Skyline.ServerConfigurator.Models;
@@ -42,6 +43,10 @@ namespace ServerConfigurator.Tests
                 Assert.False(reloaded.IsEditingUserAccountPassword);
                 // The saved password is kept, so nothing changed.
                 Assert.False(await reloaded.SaveConfigurationAsync(new RecordingScheduler()));
+
+                root.WriteFile("ServiceDescriptors/FileIngestion.json", "{ \"UserAccount\": ");
+                var error = await Assert.ThrowsAsync<SkylineException>(() => reloaded.LoadConfigurationAsync(CancellationToken.None));
+                Assert.Contains("FileIngestion.json", error.Message);
             }
         }
 
