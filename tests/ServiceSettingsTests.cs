@@ -34,23 +34,24 @@ namespace ServerConfigurator.Tests
         }
 
         [Fact]
-        public async Task Revert_brings_back_the_saved_settings_when_the_component_is_shown_again()
+        public async Task Revert_brings_back_the_saved_settings_and_their_errors_go_when_the_component_is_shown_again()
         {
             using (var root = new SkylineRoot())
             {
-                root.WriteFile("Config/NotebookExecution.json", "{ \"MaxWorkers\": \"4\" }");
-                root.WriteFile("ServiceDescriptors/NotebookExecution.json", "{ }");
+                root.WriteFile("Config/SystemsManagement.json", "{ \"OptionsOverridden\": \"True\", \"ServerOverriddenURI\": \"https://server.example.com\" }");
+                root.WriteFile("ServiceDescriptors/SystemsManagement.json", "{ }");
                 var components = new Components();
-                var notebook = await components.LoadServiceAsync<NotebookExecutionSkylineServiceComponentViewModel>("NotebookExecution");
-                notebook.MaxWorkers = "0";
-                Assert.True(notebook.HasErrors);
+                var management = await components.LoadServiceAsync<SystemsManagementSkylineServiceComponentViewModel>("SystemsManagement");
+                management.ServerOverriddenURI = " ";
+                management.ServerOverriddenCertPath.Value = "server.pem";
+                Assert.True(management.HasErrors);
 
-                notebook.RevertChanges();
+                management.RevertChanges();
                 var changes = components.Notifier.Changed.Count;
-                await notebook.ShowComponentAsync(CancellationToken.None);
+                await management.ShowComponentAsync(CancellationToken.None);
 
-                Assert.Equal("4", notebook.MaxWorkers);
-                Assert.False(notebook.HasErrors);
+                Assert.Equal("https://server.example.com", management.ServerOverriddenURI);
+                Assert.False(management.HasErrors);
                 // Reloading the saved settings is no change of the user's.
                 Assert.Equal(changes, components.Notifier.Changed.Count);
             }

@@ -90,6 +90,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 ClearPropertyValidation(propertyName);
             }
+            // Paths drop their error silently when they load, so their errors are dropped here.
+            _providerErrors.Clear();
         }
 
         /// <summary>
@@ -123,9 +125,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         private async Task LoadAsync(CancellationToken token)
         {
             _isLoading = true;
-            // A handle dropped by a revert no longer blocks Apply, so it is not kept.
-            _validationIssue?.Dispose();
-            _validationIssue = null;
             try
             {
                 await LoadConfigurationAsync(token).ConfigureAwait(true);
