@@ -17,7 +17,7 @@ namespace ServerConfigurator.Tests
             {
                 root.WriteFile("ServiceDescriptors/SqlDatabase.json", "{ \"DisplayName\": \"SQL Database\", \"State\": \"Running\", \"Version\": \"2.1\", " + Descriptors.UnresolvedAccount + " }");
                 root.WriteFile("ServiceDescriptors/Alarms.json", "{ \"DisplayName\": \"Alarms\", \"State\": \"Stopped\", \"Group\": \"Extras\" }");
-                root.WriteFile("ServiceDescriptors/Tags.json", "{ \"DisplayName\": \"Tags\", \"State\": \"Dead\" }");
+                root.WriteFile("ServiceDescriptors/Tags.json", "{ \"DisplayName\": \"Tag Historian\", \"State\": \"Dead\" }");
                 var components = new Components();
 
                 var services = await components.ServiceManager.LoadServicesAsync(CancellationToken.None);
@@ -25,6 +25,7 @@ namespace ServerConfigurator.Tests
                 Assert.Equal(new[] { "Alarms", "SqlDatabase", "Tags" }, services.Select(service => ((ComponentViewModel)service).Name));
                 Assert.IsType<SqlDatabaseSkylineServiceComponentViewModel>(services[1]);
                 Assert.IsType<GenericSkylineServiceComponentViewModel>(services[0]);
+                Assert.Equal("Tag Historian", ((ComponentViewModel)services[2]).DisplayName);
                 Assert.Equal("2.1", services[1].Version);
                 Assert.True(services[0].HasNonDefaultServiceGroup);
                 Assert.Equal(new[] { "Stopped", "Running", "Dead" }, services.Select(service => service.ServiceState.ToString()));
@@ -33,7 +34,7 @@ namespace ServerConfigurator.Tests
                 Assert.True(components.ServiceManager.HasNotRunningServices);
                 Assert.Equal(string.Format(LocalizedStrings.RunningServiceCount, 1, 3), components.ServiceManager.Status);
                 // Only the service that died is an issue; a stopped one is listed as not running.
-                Assert.Equal(new[] { string.Format(LocalizedStrings.ServiceFailedToStartError, "Tags") },
+                Assert.Equal(new[] { string.Format(LocalizedStrings.ServiceFailedToStartError, "Tag Historian") },
                     components.Troubleshooting.DetectedIssues.Select(issue => issue.Description));
             }
         }

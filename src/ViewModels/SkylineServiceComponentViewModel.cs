@@ -56,7 +56,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         public string ServiceGroup => _service.Group;
 
         /// <summary>
-        /// Every assignment updates the status, so the first one after construction shows it.
+        /// Every assignment updates the status, so the first one after construction shows it, and
+        /// the service's full name as the display name.
         /// </summary>
         public ServiceState ServiceState
         {
@@ -69,6 +70,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                     OnPropertyChanged(nameof(ServiceState));
                     OnPropertyChanged(nameof(IsRunning));
                 }
+                DisplayName = FullName;
                 Status = LocalizedStrings.ResourceManager.GetString(value.ToString(), LocalizedStrings.Culture) ?? value.ToString();
                 State = value == ServiceState.Running ? ComponentState.Good : ComponentState.Bad;
             }
