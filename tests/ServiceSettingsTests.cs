@@ -75,7 +75,7 @@ namespace ServerConfigurator.Tests
         }
 
         [Fact]
-        public async Task A_test_email_reaches_the_mail_server_with_its_addresses_and_a_closed_port_is_reported()
+        public async Task A_test_email_reaches_the_mail_server_with_its_addresses_and_a_closed_port_or_a_silent_server_is_reported()
         {
             using (var root = new SkylineRoot())
             using (var server = new SmtpListener())
@@ -98,6 +98,18 @@ namespace ServerConfigurator.Tests
 
                 Assert.False(smtp.TestEmailSuccess);
                 Assert.StartsWith(LocalizedStrings.SmtpTestEmailSocketError.Replace("{0}", string.Empty), smtp.SendTestEmailAsyncCommand.Execution.ErrorMessage);
+
+                // A server that takes the connection and never answers: the test ends at the timeout.
+                var silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                smtp.Port = ((IPEndPoint)silent.LocalEndpoint).Port.ToString();
+                smtp.Timeout = "1";
+                var run = smtp.SendTestEmailAsyncCommand.RunAsync();
+                var ended = await Task.WhenAny(run, Task.Delay(10000)) == run;
+                silent.Stop();
+
+                Assert.True(ended);
+                Assert.Equal(string.Format(LocalizedStrings.SmtpTestEmailGeneralError, LocalizedStrings.ConnectionTimedOutMessage), smtp.SendTestEmailAsyncCommand.Execution.ErrorMessage);
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using NationalInstruments.Skyline.ServerConfigurator.Models;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;
@@ -52,6 +53,26 @@ namespace ServerConfigurator.Tests
                 Assert.Equal("5440", reloaded.InternalPort);
                 Assert.Equal("2", reloaded.DatabaseSharedBufferSizeGB);
                 Assert.Equal(dataPath, reloaded.DatabasePath.Value);
+            }
+        }
+
+        [Fact]
+        public async Task A_second_apply_saves_a_value_set_back_to_the_one_first_loaded()
+        {
+            using (var root = new SkylineRoot())
+            {
+                root.WriteFile("Config/SqlDatabase.json", "{ \"Postgres.Port\": \"5434\" }");
+                root.WriteFile("ServiceDescriptors/SqlDatabase.json", Descriptor);
+                var sql = await new Components().LoadServiceAsync<SqlDatabaseSkylineServiceComponentViewModel>("SqlDatabase");
+
+                sql.InternalPort = "5440";
+                await sql.ApplyChangesAsync(new RecordingScheduler());
+                // The main screen shows the component again after an apply.
+                await sql.ShowComponentAsync(CancellationToken.None);
+                sql.InternalPort = "5434";
+                await sql.ApplyChangesAsync(new RecordingScheduler());
+
+                Assert.Equal("5434", (string)JObject.Parse(root.ReadFile("Config/SqlDatabase.json"))["Postgres.Port"]);
             }
         }
 

@@ -14,8 +14,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
     /// <summary>
     /// Base for the services with settings. The settings are loaded when the component is first
     /// shown; later user changes mark the component as changed, and validation errors become an
-    /// apply issue that blocks Apply. Apply saves the settings; revert reloads them when the
-    /// component is shown again.
+    /// apply issue that blocks Apply. Apply saves the settings; apply and revert reload them when
+    /// the component is shown again.
     /// </summary>
     public abstract class ConfigurableSkylineServiceComponentViewModel : SkylineServiceComponentViewModel,
         IConfigurableSkylineServiceComponentViewModel, INotifyDataErrorInfo
@@ -58,10 +58,13 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             }
         }
 
-        /// <inheritdoc/>
-        public override Task ApplyChangesAsync(IRestartScheduler restartScheduler)
+        /// <summary>
+        /// What was saved becomes the baseline: the settings load again when next shown.
+        /// </summary>
+        public override async Task ApplyChangesAsync(IRestartScheduler restartScheduler)
         {
-            return SaveConfigurationAsync(restartScheduler);
+            await SaveConfigurationAsync(restartScheduler).ConfigureAwait(true);
+            _loadTask = null;
         }
 
         /// <summary>

@@ -288,7 +288,14 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 }
                 try
                 {
-                    await client.SendMailAsync(message).ConfigureAwait(true);
+                    // SendMailAsync does not use the client's timeout, and may not react to a
+                    // cancel, so the test ends here when the timeout has passed.
+                    var send = client.SendMailAsync(message);
+                    if (await Task.WhenAny(send, Task.Delay(client.Timeout)).ConfigureAwait(true) != send)
+                    {
+                        throw new SkylineException(string.Format(CultureInfo.CurrentCulture, LocalizedStrings.SmtpTestEmailGeneralError, LocalizedStrings.ConnectionTimedOutMessage));
+                    }
+                    await send.ConfigureAwait(true);
                 }
                 catch (SmtpException e) when (e.StatusCode != SmtpStatusCode.GeneralFailure)
                 {
