@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using NationalInstruments.Skyline.ServerConfigurator.Interfaces;
+using NationalInstruments.Skyline.ServerConfigurator.Utility;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;
 using NationalInstruments.Skyline.ServerConfigurator.ViewModels;
 using Xunit;
@@ -33,6 +34,7 @@ namespace ServerConfigurator.Tests
         private sealed class ErrorView : IViewServices
         {
             public List<KeyValuePair<string, string>> Errors { get; } = new List<KeyValuePair<string, string>>();
+            public IProgressDialogFactory ProgressDialogs => null;
             public ITroubleshootingView Troubleshooting => null;
             public void ShowError(string title, string message) => Errors.Add(new KeyValuePair<string, string>(title, message));
         }

@@ -408,6 +408,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Interfaces
     }
     public interface IViewServices
     {
+        /// <summary>
+        /// Creates the progress dialogs shown while a connection is tested.
+        /// </summary>
+        IProgressDialogFactory ProgressDialogs { get; }
+
         ITroubleshootingView Troubleshooting { get; }
 
         void ShowError(string title, string message);

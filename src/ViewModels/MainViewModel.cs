@@ -68,7 +68,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             _modifiedComponents = new HashSet<IComponentViewModel>();
             _registryLogs = new RegistryLogSource();
             _rabbitComponent = new RabbitMQComponentViewModel(_connection, this, _troubleshooting);
-            _serviceManager = new ServiceManagerComponentViewModel(_connection, this, _troubleshooting);
+            _serviceManager = new ServiceManagerComponentViewModel(_connection, this, _troubleshooting, view.ProgressDialogs);
             _webServer = new WebServerComponentViewModel(this, view);
             _restartManager = new RestartManager(_rabbitComponent, _serviceManager, _webServer, this);
 

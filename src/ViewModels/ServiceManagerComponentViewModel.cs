@@ -23,19 +23,24 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
 
         private readonly IMessageBusConnection _connection;
         private readonly IApplicationNotifier _notifier;
+        private readonly IProgressDialogFactory _progressDialogs;
         private readonly ITroubleshootingComponentViewModel _troubleshooting;
         private readonly Dictionary<string, IDescriptiveHandle> _serviceIssues = new Dictionary<string, IDescriptiveHandle>();
 
-        public ServiceManagerComponentViewModel(IMessageBusConnection connection, IApplicationNotifier notifier, ITroubleshootingComponentViewModel troubleshooting)
-            : this(new WindowsService(ServiceManagerServiceName), connection, notifier, troubleshooting)
+        public ServiceManagerComponentViewModel(IMessageBusConnection connection, IApplicationNotifier notifier, ITroubleshootingComponentViewModel troubleshooting,
+            IProgressDialogFactory progressDialogs)
+            : this(new WindowsService(ServiceManagerServiceName), connection, notifier, troubleshooting, progressDialogs)
         {
         }
 
-        internal ServiceManagerComponentViewModel(IWindowsService service, IMessageBusConnection connection, IApplicationNotifier notifier, ITroubleshootingComponentViewModel troubleshooting)
+        /// <param name="progressDialogs">Shows the connection tests' progress; none when null.</param>
+        internal ServiceManagerComponentViewModel(IWindowsService service, IMessageBusConnection connection, IApplicationNotifier notifier, ITroubleshootingComponentViewModel troubleshooting,
+            IProgressDialogFactory progressDialogs = null)
             : base(ServiceManagerServiceName, service, troubleshooting)
         {
             _connection = connection;
             _notifier = notifier;
+            _progressDialogs = progressDialogs;
             _troubleshooting = troubleshooting;
             Services = new ObservableSortedList<string, ISkylineServiceComponentViewModel>();
             NotRunningServices = new ObservableSortedList<string, ISkylineServiceComponentViewModel>();
@@ -120,12 +125,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 case "SqlDatabase":
                     return new SqlDatabaseSkylineServiceComponentViewModel(service,
-                        new UserAccountViewModel(service.Name, SqlDatabaseSkylineServiceComponentViewModel.ServiceDescriptorFileName), null,
+                        new UserAccountViewModel(service.Name, SqlDatabaseSkylineServiceComponentViewModel.ServiceDescriptorFileName), _progressDialogs,
                         new SkylineServiceConfigurationManager(service.Name, service.Name, _connection), _notifier,
                         new SqlDatabaseConnectionTester(SqlDatabaseConfigurationFactory.CreateSqlDatabaseConfiguration()), new ServiceDescriptorFileManager());
                 case "NoSqlDatabase":
                     return new NoSqlDatabaseSkylineServiceComponentViewModel(service,
-                        new UserAccountViewModel(service.Name, NoSqlDatabaseSkylineServiceComponentViewModel.ServiceDescriptorFileName), null,
+                        new UserAccountViewModel(service.Name, NoSqlDatabaseSkylineServiceComponentViewModel.ServiceDescriptorFileName), _progressDialogs,
                         new SkylineServiceConfigurationManager(service.Name, service.Name, _connection), _notifier,
                         new SqlDatabaseConnectionTester(NoSqlDatabaseConfigurationFactory.CreateNoSqlDatabaseConfiguration()));
                 case "FileIngestion":

@@ -1,18 +1,31 @@
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
 using NationalInstruments.Skyline.ServerConfigurator.Interfaces;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;
+using NationalInstruments.Skyline.ServerConfigurator.Utility;
 
 namespace NationalInstruments.Skyline.ServerConfigurator.Views
 {
-    public sealed class ViewServices : IViewServices
+    public sealed class ViewServices : IViewServices, IProgressDialogFactory
     {
+        private readonly Window _mainWindow;
+
         public ViewServices(Window mainWindow)
         {
+            _mainWindow = mainWindow;
             Troubleshooting = new TroubleshootingServices(mainWindow);
         }
 
+        public IProgressDialogFactory ProgressDialogs => this;
+
         public ITroubleshootingView Troubleshooting { get; }
+
+        public IProgressDialog CreateProgressDialog(Task taskToTrack, CancellationTokenSource tasksCancellationTokenSource)
+        {
+            return new ProgressDialog(_mainWindow, taskToTrack, tasksCancellationTokenSource);
+        }
 
         public void ShowError(string title, string message)
         {
