@@ -38,9 +38,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Utility
         {
             try
             {
-                // The connection string is passed unquoted, so the helper receives it split at
-                // spaces as separate arguments.
-                var args = $"ping {connectionString}";
+                // The connection string is quoted, with its own quotes escaped, so the helper
+                // receives it as one argument.
+                var args = $"ping \"{connectionString.Replace("\"", "\\\"")}\"";
 
                 if (!string.IsNullOrEmpty(certificatePath))
                 {
@@ -52,23 +52,23 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Utility
 
                 if (pingExitCode == HostInaccessibleExitCode)
                 {
-                    throw new SkylineException(string.Format(CultureInfo.CurrentCulture, LocalizedStrings.ProblemConnectingToDatabaseMessage, LocalizedStrings.UnableToReachHost));
+                    throw new SkylineException(LocalizedStrings.UnableToReachHost);
                 }
 
                 if (pingExitCode == DatabaseInaccessibleExitCode)
                 {
-                    throw new SkylineException(string.Format(CultureInfo.CurrentCulture, LocalizedStrings.ProblemConnectingToDatabaseMessage, LocalizedStrings.UnableToReachDatabaseServer));
+                    throw new SkylineException(LocalizedStrings.UnableToReachDatabaseServer);
                 }
 
                 if (pingExitCode != 0)
                 {
-                    throw new SkylineException(string.Format(CultureInfo.CurrentCulture, LocalizedStrings.ProblemConnectingToDatabaseMessage, pingExitCode.ToString(CultureInfo.CurrentCulture)));
+                    throw new SkylineException(pingExitCode.ToString(CultureInfo.CurrentCulture));
                 }
             }
             catch (SkylineException e)
             {
-                // Every failure is wrapped once more in the same message format, so the final text
-                // nests the message, and the cause stays attached as the inner exception.
+                // Every failure is wrapped once in the message format, and the cause stays attached
+                // as the inner exception.
                 throw new SkylineException(string.Format(CultureInfo.CurrentCulture, LocalizedStrings.ProblemConnectingToDatabaseMessage, e.Message), e);
             }
         }

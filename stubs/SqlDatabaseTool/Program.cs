@@ -37,12 +37,12 @@ namespace NationalInstruments.PostgresConfig
         }
 
         /// <summary>
-        /// The connection string arrives split at its spaces, so its parts are joined again.
+        /// The connection string is the first argument; the certificate path follows its switch.
         /// </summary>
         private static int Ping(string[] args)
         {
             var switchIndex = Array.IndexOf(args, CertificatePathSwitch);
-            var connectionString = string.Join(" ", switchIndex < 0 ? args : args.Take(switchIndex));
+            var connectionString = args.FirstOrDefault();
             var certificatePath = switchIndex < 0 ? null : args.ElementAtOrDefault(switchIndex + 1)?.Trim('"');
             try
             {
