@@ -43,6 +43,17 @@ namespace ServerConfigurator.Tests
             Assert.Equal("failed", error.Message);
             // Neither the web server, not installed, nor the bus, not requested, is touched.
             Assert.Equal(new[] { "service manager StopOrTerminate", "service manager Start" }, _log);
+
+            // A bus that times out on start, as on upgrades, does not hide the callback's failure.
+            _log.Clear();
+            manager = CreateManager(webServerInstalled: false, busStartTimesOut: true);
+            manager.ScheduleAllServiceRestart();
+            manager.RegisterAfterStoppedCallback(() => throw new InvalidOperationException("failed"));
+
+            error = await Assert.ThrowsAsync<InvalidOperationException>(() => manager.PerformScheduledRestartsAsync());
+
+            Assert.Equal("failed", error.Message);
+            Assert.Equal("service manager Start", _log.Last());
         }
 
         [Fact]
@@ -58,18 +69,23 @@ namespace ServerConfigurator.Tests
             Assert.Empty(_log);
         }
 
-        private RestartManager CreateManager(bool webServerInstalled) =>
-            new RestartManager(new Bus(_log), new ServiceManager(_log), new WebServer(_log, webServerInstalled), new RecordingNotifier());
+        private RestartManager CreateManager(bool webServerInstalled, bool busStartTimesOut = false) =>
+            new RestartManager(new Bus(_log, busStartTimesOut), new ServiceManager(_log), new WebServer(_log, webServerInstalled), new RecordingNotifier());
 
         private sealed class Bus : IRabbitMQComponentViewModel
         {
             private readonly List<string> _log;
-            public Bus(List<string> log) => _log = log;
+            private readonly bool _startTimesOut;
+            public Bus(List<string> log, bool startTimesOut)
+            {
+                _log = log;
+                _startTimesOut = startTimesOut;
+            }
             public GrowableObservableCollection CertificateNames => null;
             public Task ControlAsync(ServiceControlModes modes, CancellationToken token)
             {
                 _log.Add("bus " + modes);
-                return Task.CompletedTask;
+                return _startTimesOut && modes == ServiceControlModes.Start ? Task.FromException(new TimeoutException()) : Task.CompletedTask;
             }
         }
 

@@ -124,8 +124,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Utility
 					// the start/preconfig code will catch the problem anyway.
 					await StartServicesAsync().ConfigureAwait(true);
 					// After a RabbitMQ start timeout the other services are still started before
-					// the TimeoutException is rethrown. Any saved callback exception is lost in
-					// that case.
+					// the TimeoutException is rethrown. A saved callback exception is thrown in
+					// its place, so the failed callback is not lost.
+					exceptionDispatchInfo?.Throw();
 					throw;
 				}
 			}
