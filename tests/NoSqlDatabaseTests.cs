@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -58,7 +59,17 @@ namespace ServerConfigurator.Tests
                 noSql.DatabaseCacheSizeGB = "0";
                 Assert.Equal(LocalizedStrings.NoSqlDatabaseInvalidCacheSizeError, noSql.GetErrors(nameof(noSql.DatabaseCacheSizeGB)).Cast<string>().Single());
 
+                // The mode change is announced once the new mode can be read.
+                var announced = new List<DatabaseExecutionType>();
+                noSql.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == nameof(noSql.NoSqlDatabaseExecutionType))
+                    {
+                        announced.Add(noSql.NoSqlDatabaseExecutionType);
+                    }
+                };
                 noSql.NoSqlDatabaseExecutionType = DatabaseExecutionType.ExternalConnectionString;
+                Assert.Equal(DatabaseExecutionType.ExternalConnectionString, announced.Single());
                 noSql.CustomConnectionString = "postgres://db.example.com:5432";
                 Assert.Equal(LocalizedStrings.InvalidConnectionStringFormatMessage, noSql.GetErrors(nameof(noSql.CustomConnectionString)).Cast<string>().Single());
                 noSql.CustomConnectionString = "mongodb://first.example.com:27017,second.example.com/data?replicaSet=set";

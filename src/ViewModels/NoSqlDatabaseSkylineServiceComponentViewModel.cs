@@ -112,14 +112,13 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 if (NoSqlDatabaseExecutionType != value)
                 {
-                    // The change is raised before IsExternal and UseCustomConnectionString are
-                    // updated; each of those setters raises its own change and revalidates, so
-                    // listeners see the final state by the time the setter returns.
-                    OnPropertyChanged(nameof(NoSqlDatabaseExecutionType));
                     // ExternalFields and ExternalConnectionString both map to IsExternal true;
                     // only UseCustomConnectionString tells them apart.
                     IsExternal = value == DatabaseExecutionType.ExternalFields || value == DatabaseExecutionType.ExternalConnectionString;
                     UseCustomConnectionString = value == DatabaseExecutionType.ExternalConnectionString;
+                    // The change is raised after IsExternal and UseCustomConnectionString are
+                    // updated, so listeners read the new mode.
+                    OnPropertyChanged(nameof(NoSqlDatabaseExecutionType));
                 }
             }
         }

@@ -721,15 +721,16 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 int selectedIndex = _model.IsExternal ? _model.UseCustomConnectionString ? 3 : 2 : 1;
                 if (selectedIndex != (int)value)
                 {
-                    // Change notification is raised before the model flags change. The two setters
-                    // below each reset and revalidate the fields, so the validation rules that
-                    // depend on IsExternalNonCustom and IsExternalCustom see the new mode.
-                    OnPropertyChanged(nameof(SqlDatabaseExecutionType));
+                    // The two setters below each reset and revalidate the fields, so the validation
+                    // rules that depend on IsExternalNonCustom and IsExternalCustom see the new mode.
                     // IsExternal is set before UseCustomConnectionString. When going from internal
                     // to connection string, the first reset briefly validates as external-fields
                     // before the second reset corrects it.
                     IsExternal = value == DatabaseExecutionType.ExternalFields || value == DatabaseExecutionType.ExternalConnectionString;
                     UseCustomConnectionString = value == DatabaseExecutionType.ExternalConnectionString;
+                    // Change notification is raised after the model flags change, so listeners
+                    // read the new mode.
+                    OnPropertyChanged(nameof(SqlDatabaseExecutionType));
                 }
             }
         }
@@ -1290,12 +1291,18 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                     .GetAccessRules(true, true, typeof(NTAccount)).Cast<FileSystemAccessRule>();
                 ClearPropertyValidation(nameof(DatabasePath));
             }
-            catch (DirectoryNotFoundException)
+            catch (Exception ex) when (ex is DirectoryNotFoundException || ex is PathTooLongException
+                || ex is ArgumentException || ex is NotSupportedException)
             {
-                // Only DirectoryNotFoundException is caught here. Any other failure while reading
-                // the access control list leaves this handler.
+                // A missing folder, or a cleared or mistyped path, is reported on the path.
                 SetConfigurationPropertyValidation(Properties.LocalizedStrings.InvalidDatabasePathError,
                     nameof(DatabasePath));
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // The folder exists, but its rules cannot be read, so no rule confirms that the
+                // account can write.
+                ClearPropertyValidation(nameof(DatabasePath));
             }
 
             bool userAccountCannotWriteDatabasePath = false;
