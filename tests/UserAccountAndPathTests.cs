@@ -73,6 +73,13 @@ namespace ServerConfigurator.Tests
                 Assert.Equal(LocalizedStrings.PathMustBeDirectoryError, path.ValidationError);
                 Assert.False(path.IsMissing);
 
+                // Loading a valid path tells the view that the error is gone.
+                var errorsChanged = 0;
+                path.ErrorsChanged += (sender, e) => errorsChanged++;
+                path.LoadPath(root.Path, false);
+                Assert.False(path.HasErrors);
+                Assert.Equal(1, errorsChanged);
+
                 path.UseDefaultCommand.Execute(null);
                 Assert.True(path.IsDefault);
                 Assert.False(path.HasErrors);

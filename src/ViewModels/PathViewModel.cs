@@ -207,7 +207,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 if (_path == value)
                 {
                     // Re-enabling should check for errors and network path for downstream UI updates.
+                    // The network flag was not updated while disabled, so _path is cleared for the
+                    // check and its root is not compared with itself.
+                    _path = null;
                     ValidatePathAndCheckNetworkPath(value);
+                    _path = value;
                 }
             }
         }
@@ -279,9 +283,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 // reloaded, so validation and change events always fire. It also prevents the
                 // network flag from being reused for a matching root.
                 _path = null;
-                // The old error is dropped without raising ErrorsChanged. The setter then raises
-                // it if the new value has an error.
-                _error = null;
+                // The old error is dropped and ErrorsChanged raised. The setter then raises it
+                // again if the new value has an error.
+                ValidationError = null;
                 Value = value;
             }
         }
@@ -423,7 +427,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 // IsPathRooted throws ArgumentException on illegal path characters in this
                 // framework. That is reported as an invalid path instead of propagating.
-                if (!Path.IsPathRooted(path))
+                // A path rooted only by a leading backslash, such as \data, names no drive.
+                if (!Path.IsPathRooted(path) || Path.GetPathRoot(path) == @"\")
                 {
                     return LocalizedStrings.MustBeAbsolutePathError;
                 }
