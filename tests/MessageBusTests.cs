@@ -38,6 +38,10 @@ namespace ServerConfigurator.Tests
                 names[0].Remove.Execute(null);
                 Assert.Equal(new[] { "server.example.com", "files.example.com" }, names.Values());
                 Assert.Equal(1, edits);
+                // A list built from no names still has its row for typing.
+                var empty = new GrowableObservableCollection(Enumerable.Empty<string>());
+                Assert.Equal(0, empty.ValueCount);
+                Assert.Null(empty.Single().Value);
 
                 await config.WriteTlsConfigurationAsync(new TlsConfiguration { SubjectAltNames = names.Values().Where(value => !string.IsNullOrWhiteSpace(value)).ToList() }, path);
                 await config.RunRabbitMQConfigAsync("--verify-certificate", CancellationToken.None);

@@ -71,6 +71,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Utility
 			{
 				GrowableCollectionItem.AddToList(this, value);
 			}
+			// An empty sequence adds no item, so the empty row for new entries is added here.
+			if (Count == 0)
+			{
+				GrowableCollectionItem.AddToList(this, null);
+			}
 		}
 
 		/// <summary>
