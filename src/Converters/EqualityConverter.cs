@@ -98,6 +98,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Converters
                 catch (FormatException)
                 {
                 }
+                catch (OverflowException)
+                {
+                }
             }
 
             return false;

@@ -86,8 +86,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         /// </summary>
         private void CheckStatus()
         {
-            // Starts as Disabled, so if RefreshState throws a Win32Exception the check below also
-            // runs and replaces UnableToConnect with NotConfigured.
+            // Starts as Disabled; a Win32Exception returns before the check below, so
+            // UnableToConnect stays.
             WindowsServiceStatus status = WindowsServiceStatus.Disabled;
             RunningState = ComponentState.Good;
             RunningStatus = LocalizedStrings.Running;
@@ -99,10 +99,10 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 RunningState = ComponentState.Bad;
                 RunningStatus = LocalizedStrings.UnableToConnect;
+                return;
             }
 
-            // This check runs after the catch, so its result overrides both the Running and the
-            // UnableToConnect outcomes.
+            // This check overrides the Running outcome.
             if (status == WindowsServiceStatus.Disabled)
             {
                 RunningState = ComponentState.None;

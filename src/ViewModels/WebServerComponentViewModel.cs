@@ -140,8 +140,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 serviceStatus = this.RefreshState();
             }
-            catch (Win32Exception)
+            catch (Exception e) when (e is Win32Exception || e is InvalidOperationException)
             {
+                // A missing service, like a failed query, takes the configuration check path.
             }
 
             // Wait for the status to be determined if the service is disabled to check if it is configured.
