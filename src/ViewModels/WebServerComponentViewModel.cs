@@ -140,9 +140,14 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 serviceStatus = this.RefreshState();
             }
-            catch (Exception e) when (e is Win32Exception || e is InvalidOperationException)
+            catch (Win32Exception)
             {
-                // A missing service, like a failed query, takes the configuration check path.
+            }
+            catch (InvalidOperationException)
+            {
+                // A missing service keeps the Unavailable status that RefreshState set, and the
+                // polling goes on.
+                return;
             }
 
             // Wait for the status to be determined if the service is disabled to check if it is configured.
