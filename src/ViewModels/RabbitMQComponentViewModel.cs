@@ -70,11 +70,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         {
             // Blank or whitespace-only entries, such as an unfilled growable row, are dropped
             // before saving.
-            var c = new TlsConfiguration() { SubjectAltNames = new List<string>(CertificateNames.Values().Where(v => !string.IsNullOrWhiteSpace(v))) };
+            var tlsConfiguration = new TlsConfiguration() { SubjectAltNames = new List<string>(CertificateNames.Values().Where(v => !string.IsNullOrWhiteSpace(v))) };
             var configFilePath = Path.Combine(CertificatesDirectory, CertificateConfigurationFile);
             // The file is written before verification so that the certificate check runs against
             // the names just saved; a restart is scheduled only after both succeed.
-            await _config.WriteTlsConfigurationAsync(c, configFilePath).ConfigureAwait(true);
+            await _config.WriteTlsConfigurationAsync(tlsConfiguration, configFilePath).ConfigureAwait(true);
             await VerifyCertificateAsync().ConfigureAwait(true);
             restartScheduler.ScheduleAllServiceRestart();
         }
