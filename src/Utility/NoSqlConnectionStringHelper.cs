@@ -72,7 +72,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Utility
         private static bool IsHostAndPortValid(string hostAndPort)
         {
             var host = hostAndPort;
-            var port = (string)null;
+            string port = null;
             var portSeparator = hostAndPort.LastIndexOf(':');
             if (portSeparator > hostAndPort.LastIndexOf(']'))
             {
