@@ -1133,7 +1133,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         private async Task TestSqlDatabaseConnectionAsync()
         {
             // The success flag is cleared first. If the test throws or is canceled, the exception
-            // passes through and the flag stays false, because line 1061 is never reached.
+            // passes through and the flag stays false, because the final line is never reached.
             ConnectionTestWasSuccessful = false;
             using (_notifier.BeginBusySession(Properties.LocalizedStrings.PostgresDatabaseTestingConnection))
             {
